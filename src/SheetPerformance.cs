@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Text;
 using System.IO;
 using RenleZa;
-using RenleZa.ArchiveDb;
+using static RenleZa.ArchiveDb;
 
 namespace CalraRa
 {

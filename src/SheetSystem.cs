@@ -5,7 +5,7 @@ using System.Text;
 using System.Linq;
 using System.Windows.Forms;
 using RenleZa;
-using RenleZa.ArchiveDb;
+using static RenleZa.ArchiveDb;
 
 namespace CalraRa
 {

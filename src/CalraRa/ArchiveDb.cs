@@ -134,7 +134,7 @@ namespace RenleZa
 								string groupName,
 								string unitsString,
 								string summary,
-								string instance)
+								string instance = null)
 			{
 				this.Target = target.TrimEnd();
 				this.CounterId = counterID;

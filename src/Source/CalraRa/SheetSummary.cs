@@ -5,7 +5,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms.DataVisualization.Charting;
 using RenleZa;
-using RenleZa.ArchiveDb;
+using static RenleZa.ArchiveDb;
 
 namespace CalraRa
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using RenleZa;
-using RenleZa.ArchiveDb;
+using static RenleZa.ArchiveDb;
 
 namespace CalraRa
 {

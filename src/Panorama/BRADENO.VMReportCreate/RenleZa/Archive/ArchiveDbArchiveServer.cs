@@ -1746,7 +1746,6 @@ namespace RenleZa
                     "Data Source={0};" +
                     "Initial Catalog={1};" +
                     "Persist Security Info=true;" +
-                    "Asynchronous Processing=false;" +
                     "MultipleActiveResultSets=true;" +
                     "Connection Timeout={4};" +
                     "User={2};" +
