@@ -119,11 +119,11 @@ INSERT INTO VmHardware SELECT t, 6, 'Unknown', (5400 + n % 5 * 120) || ' rpm' FR
 INSERT INTO VmHardware SELECT t, 7, 'アラート', (110 + n % 9) || ' ワット' FROM days;
 INSERT INTO VmHardware SELECT t, 8, 'None', '' FROM days;
 
--- datastores of the host and the VMs' disks, every six hours
-INSERT INTO VmDatastore SELECT t, '', 'datastore1', 'VMFS', 1099511627776, 659706976665 - n * 357913941 FROM hours WHERE n % 6 = 0;
-INSERT INTO VmDatastore SELECT t, '', 'nfs-backup', 'NFS', 2199023255552, 1649267441664 - n * 715827882 FROM hours WHERE n % 6 = 0;
-INSERT INTO VmDatastore SELECT t, 'vm-101', '/', '', 42949672960, 21474836480 - n * 4194304 FROM hours WHERE n % 6 = 0;
-INSERT INTO VmDatastore SELECT t, 'vm-102', 'C:\', '', 107374182400, 53687091200 - n * 8388608 FROM hours WHERE n % 6 = 0;
+-- datastores of the host and the VMs' disks, every hour
+INSERT INTO VmDatastore SELECT t, '', 'datastore1', 'VMFS', 1099511627776, 659706976665 - n * 357913941 FROM hours;
+INSERT INTO VmDatastore SELECT t, '', 'nfs-backup', 'NFS', 2199023255552, 1649267441664 - n * 715827882 FROM hours;
+INSERT INTO VmDatastore SELECT t, 'vm-101', '/', '', 42949672960, 21474836480 - n * 4194304 FROM hours;
+INSERT INTO VmDatastore SELECT t, 'vm-102', 'C:\', '', 107374182400, 53687091200 - n * 8388608 FROM hours;
 
 -- performance counters, sampled every hour: the four summary counters and one of another group
 INSERT INTO VmPerfMaster VALUES
