@@ -10,12 +10,12 @@ CREATE TABLE VmPerfDetail(Target TEXT, CounterID INTEGER, Instance TEXT, DateTim
 CREATE TEMP TABLE period AS SELECT
   CAST(strftime('%s', 'now', 'start of month', '-1 month') AS INTEGER) AS b,
   CAST(strftime('%s', 'now', 'start of month') AS INTEGER) AS e;
-CREATE TEMP TABLE days AS WITH RECURSIVE d(n, t) AS (
-  SELECT 0, b FROM period UNION ALL SELECT n + 1, t + 86400 FROM d, period WHERE t + 86400 < e) SELECT * FROM d;
+CREATE TEMP TABLE snapshots AS WITH RECURSIVE s(n, d, t) AS (
+  SELECT 0, 0, b FROM period UNION ALL SELECT n + 1, (n + 1) / 6, t + 14400 FROM s, period WHERE t + 14400 < e) SELECT * FROM s;
 CREATE TEMP TABLE hours AS WITH RECURSIVE h(n, t) AS (
   SELECT 0, b FROM period UNION ALL SELECT n + 1, t + 3600 FROM h, period WHERE t + 3600 < e) SELECT * FROM h;
 
--- inventory: the same properties every day at 00:00, datastore free space shrinking
+-- inventory: the same properties every four hours, datastore free space shrinking, readings changing daily
 CREATE TEMP TABLE props(Target TEXT, PropertyName TEXT, Value TEXT);
 INSERT INTO props VALUES
   ('', 'config.name', 'esx01.example.local'),
@@ -99,25 +99,25 @@ INSERT INTO props VALUES
   ('vm-103', 'storage.committed', '10737418240');
 INSERT INTO props SELECT 'vm-101', 'runtime.bootTime', b - 3 * 86400 FROM period;
 INSERT INTO props SELECT 'vm-102', 'runtime.suspendTime', b + 2 * 86400 + 9 * 3600 FROM period;
-INSERT INTO VmInventory SELECT p.Target, d.t, p.PropertyName, p.Value FROM days d, props p;
-INSERT INTO VmInventory SELECT '', t, 'datastore.0.summary.freeSpace', 659706976665 - n * 8589934592 FROM days;
-INSERT INTO VmInventory SELECT '', t, 'datastore.1.summary.freeSpace', 1649267441664 - n * 17179869184 FROM days;
-INSERT INTO VmInventory SELECT '', t, 'numericSensorInfo.0.currentReading', (20 + n % 7) || ' 摂氏' FROM days;
-INSERT INTO VmInventory SELECT '', t, 'numericSensorInfo.1.currentReading', (5400 + n % 5 * 120) || ' rpm' FROM days;
-INSERT INTO VmInventory SELECT '', t, 'numericSensorInfo.2.currentReading', (110 + n % 9) || ' ワット' FROM days;
+INSERT INTO VmInventory SELECT p.Target, s.t, p.PropertyName, p.Value FROM snapshots s, props p;
+INSERT INTO VmInventory SELECT '', t, 'datastore.0.summary.freeSpace', 659706976665 - n * 1431655765 FROM snapshots;
+INSERT INTO VmInventory SELECT '', t, 'datastore.1.summary.freeSpace', 1649267441664 - n * 2863311530 FROM snapshots;
+INSERT INTO VmInventory SELECT '', t, 'numericSensorInfo.0.currentReading', (20 + d % 7) || ' 摂氏' FROM snapshots;
+INSERT INTO VmInventory SELECT '', t, 'numericSensorInfo.1.currentReading', (5400 + d % 5 * 120) || ' rpm' FROM snapshots;
+INSERT INTO VmInventory SELECT '', t, 'numericSensorInfo.2.currentReading', (110 + d % 9) || ' ワット' FROM snapshots;
 
--- hardware status, every day, as the host's inventory reports it
+-- hardware status, every four hours, as the host's inventory reports it
 INSERT INTO VmHardwareMaster VALUES
   (1, 'プロセッサ', 'CPU1'), (2, 'プロセッサ', 'CPU2'), (3, 'メモリ', 'DIMM A1'), (4, 'ストレージ', 'PERC H730P Mini'),
   (5, '温度', 'System Board Inlet Temp'), (6, 'ファン', 'Fan1'), (7, '電源', 'PS1 Status'), (8, 'その他', 'Chassis Intrusion');
-INSERT INTO VmHardware SELECT t, 1, 'Green', '' FROM days;
-INSERT INTO VmHardware SELECT t, 2, '標準', '' FROM days;
-INSERT INTO VmHardware SELECT t, 3, 'Yellow', '' FROM days;
-INSERT INTO VmHardware SELECT t, 4, 'Red', '' FROM days;
-INSERT INTO VmHardware SELECT t, 5, 'Green', (20 + n % 7) || ' 摂氏' FROM days;
-INSERT INTO VmHardware SELECT t, 6, 'Unknown', (5400 + n % 5 * 120) || ' rpm' FROM days;
-INSERT INTO VmHardware SELECT t, 7, 'アラート', (110 + n % 9) || ' ワット' FROM days;
-INSERT INTO VmHardware SELECT t, 8, 'None', '' FROM days;
+INSERT INTO VmHardware SELECT t, 1, 'Green', '' FROM snapshots;
+INSERT INTO VmHardware SELECT t, 2, '標準', '' FROM snapshots;
+INSERT INTO VmHardware SELECT t, 3, 'Yellow', '' FROM snapshots;
+INSERT INTO VmHardware SELECT t, 4, 'Red', '' FROM snapshots;
+INSERT INTO VmHardware SELECT t, 5, 'Green', (20 + d % 7) || ' 摂氏' FROM snapshots;
+INSERT INTO VmHardware SELECT t, 6, 'Unknown', (5400 + d % 5 * 120) || ' rpm' FROM snapshots;
+INSERT INTO VmHardware SELECT t, 7, 'アラート', (110 + d % 9) || ' ワット' FROM snapshots;
+INSERT INTO VmHardware SELECT t, 8, 'None', '' FROM snapshots;
 
 -- datastores of the host and the VMs' disks, every hour
 INSERT INTO VmDatastore SELECT t, '', 'datastore1', 'VMFS', 1099511627776, 659706976665 - n * 357913941 FROM hours;

@@ -123,15 +123,15 @@ namespace CalraRa.Tests
             DateTime begin = FirstOfLastMonth(), end = begin.AddMonths(1).AddMilliseconds(-1);
             int days = (int)(end - begin).TotalDays + 1;
 
-            Assert.Equal(begin.AddDays(days - 1), db.GetInventoryUpdatedDateTime());
+            Assert.Equal(begin.AddMonths(1).AddHours(-4), db.GetInventoryUpdatedDateTime());
 
             var inventory = db.GetInventoryTimelines(null, begin, end);
-            Assert.Equal(days, inventory.Count);
+            Assert.Equal(days * 6, inventory.Count);
             Assert.All(inventory.Values, targets => Assert.Equal(new[] { "", "vm-101", "vm-102", "vm-103" }, targets.Keys.OrderBy(k => k)));
             Assert.Equal("db01", inventory[begin]["vm-102"]["config.name"].Value);
 
             var hardware = db.GetHardwareTimelines(begin, end);
-            Assert.Equal(days, hardware.Count);
+            Assert.Equal(days * 6, hardware.Count);
             Assert.All(hardware.Values, sensors => Assert.Equal(8, sensors.Count));
             var sensorSeries = new ChartDataCreator(db).CreateHardwareStatusSeries(begin, end, 86400);
             Assert.Equal(new[] { "Fan1", "PS1 Status", "System Board Inlet Temp" }, sensorSeries.Keys.Select(k => k.SensorName).OrderBy(k => k));

@@ -1486,7 +1486,7 @@ namespace RenleZa
                                 // 値を取得。
                                 CounterValue value = new CounterValue(
                                     reader.GetDateTime(6),                  // 時刻
-                                    reader.GetDouble(8)                     // 値
+                                    reader.GetDecimal(8)                    // 値
                                     );
 
                                 // 対象が無ければ追加。
