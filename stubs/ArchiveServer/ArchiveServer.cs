@@ -243,13 +243,11 @@ namespace ArchiveServer
             return BitConverter.ToInt32(message, 0);
         }
 
-        private byte[] Batch(SqliteConnection db, byte[] message)
+        private static byte[] Batch(SqliteConnection db, byte[] message)
         {
             int start = SkipAllHeaders(message);
             string sql = Encoding.Unicode.GetString(message, start, message.Length - start);
-            var reply = new Writer();
-            reply.Bytes(Execute(db, sql, new List<KeyValuePair<string, object>>(), 0xFD));
-            return reply.ToArray();
+            return Execute(db, sql, new List<KeyValuePair<string, object>>(), 0xFD);
         }
 
         // sp_executesql (10), sp_execute (12), sp_prepexec (13), sp_unprepare (15)
@@ -280,17 +278,17 @@ namespace ArchiveServer
                     break;
                 case 12:
                     handle = Convert.ToInt32(parameters[0].Value);
-                    lock (prepared) sql = prepared.ContainsKey(handle) ? prepared[handle] : null;
+                    sql = prepared.ContainsKey(handle) ? prepared[handle] : null;
                     first = 1;
                     break;
                 case 13:
                     handle = Interlocked.Increment(ref _nextHandle);
                     sql = (string)parameters[2].Value;
-                    lock (prepared) prepared[handle] = sql;
+                    prepared[handle] = sql;
                     first = 3;
                     break;
                 case 15:
-                    lock (prepared) prepared.Remove(Convert.ToInt32(parameters[0].Value));
+                    prepared.Remove(Convert.ToInt32(parameters[0].Value));
                     break;
             }
             if (sql == null && procId != 15)
