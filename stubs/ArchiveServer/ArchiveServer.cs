@@ -25,9 +25,9 @@ namespace ArchiveServer
         private const byte PACKET_SQL_BATCH = 0x01, PACKET_RPC = 0x03, PACKET_REPLY = 0x04, PACKET_ATTENTION = 0x06;
         private const byte PACKET_LOGIN7 = 0x10, PACKET_PRELOGIN = 0x12;
         private const int PACKET_SIZE = 4096;
-        private const string DATETIME_FORMAT = "yyyy-MM-dd HH:mm:ss";
+        internal const string DATETIME_FORMAT = "yyyy-MM-dd HH:mm:ss";
         private static readonly byte[] COLLATION = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        private static readonly DateTime SQL_EPOCH = new DateTime(1900, 1, 1);
+        internal static readonly DateTime SQL_EPOCH = new DateTime(1900, 1, 1);
 
         private readonly TcpListener _listener;
         private readonly string _database, _user, _password;
@@ -496,7 +496,7 @@ namespace ArchiveServer
     {
         public override object Invoke(object[] args)
         {
-            return DateDiff.ToDateTime(args[2]).AddSeconds(Convert.ToDouble(args[1])).ToString("yyyy-MM-dd HH:mm:ss");
+            return DateDiff.ToDateTime(args[2]).AddSeconds(Convert.ToDouble(args[1])).ToString(TdsServer.DATETIME_FORMAT);
         }
     }
 
@@ -513,7 +513,7 @@ namespace ArchiveServer
         {
             if (value is string)
                 return DateTime.Parse((string)value, CultureInfo.InvariantCulture);
-            return new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(value));
+            return TdsServer.SQL_EPOCH.AddDays(Convert.ToDouble(value));
         }
     }
 }
