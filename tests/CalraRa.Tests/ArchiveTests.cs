@@ -59,7 +59,7 @@ namespace CalraRa.Tests
                 "-h:" + _archive.Host, "-wd:wrong", "-outdir:" + outdir);
 
             Assert.Equal(-2, code);
-            Assert.Contains("Login failed for user '" + SampleArchive.User + "'.", output);
+            Assert.Contains(Properties.Resources.ERROR_NO_DATA + "Login failed for user '" + SampleArchive.User + "'.", output);
             Assert.Empty(Directory.GetFiles(outdir));
         }
 

@@ -87,7 +87,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -151,7 +151,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -234,7 +234,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
                     SqlCommand command = new SqlCommand(sql.ToString(), _Connection);
@@ -337,7 +337,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -447,7 +447,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -625,7 +625,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -726,7 +726,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -844,7 +844,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -953,7 +953,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -1053,7 +1053,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -1173,7 +1173,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -1311,7 +1311,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -1437,7 +1437,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -1634,7 +1634,7 @@ namespace RenleZa
             lock (_lock)
             {
                 // 必要に応じて、再接続を行う。
-                ReconnectDb();
+                if (!ReconnectDb()) return null;
 
                 if (!_SqlCommandPrepareMap.ContainsKey(sql.ToString()))
                 {
@@ -1718,7 +1718,7 @@ namespace RenleZa
 #endregion
 
 #region プライベート関数
-        private void ReconnectDb()
+        private bool ReconnectDb()
         {
             // 再接続が必要かをチェック。
             if ((_Connection == null) || (_Connection.State != ConnectionState.Open))
@@ -1752,8 +1752,17 @@ namespace RenleZa
                     "Password={3};", _ServerName, _DbName, _UserId, _Password, _ConnectTimeout);
 
                 _Connection = new SqlConnection(connectionStr);
-                _Connection.Open();
+                try
+                {
+                    _Connection.Open();
+                }
+                catch (Exception ex)
+                {
+                    LastErrorMessage = ex.Message;
+                    return false;
+                }
             }
+            return true;
         }
 
         // ロックがかかっている状態で呼ぶ事。
