@@ -584,12 +584,15 @@ namespace CalraRa
         else
         {
           absoluteDate = new DateTime(year, month, 1);
-          absoluteDate = absoluteDate.AddMonths(1);
-          absoluteDate = absoluteDate.AddDays(-1);
         }
         absoluteDate = absoluteDate.AddYears(relativeYear);
         absoluteDate = absoluteDate.AddMonths(relativeMonth);
         absoluteDate = absoluteDate.AddDays(relativeDay);
+        if (day == -1)
+        {
+          absoluteDate = absoluteDate.AddMonths(1);
+          absoluteDate = absoluteDate.AddDays(-1);
+        }
       }
       catch
       {

@@ -110,7 +110,7 @@ namespace RenleZa
 
         private void ParseCommandLine(string[] args)
         {
-            Regex regex = new Regex("-([^ :]+)(?::)?(.*)");
+            Regex regex = new Regex("^-([^ :]+)(?::)?(.*)");
             string text = "";
             string[] array = args;
             for (int i = 0; i < array.Length; i++)
@@ -271,7 +271,7 @@ namespace RenleZa
                 return (1);
             }
 
-            if (cell.Length > 0)
+            if (cell.Length > 0 || csvRow.Count > 0)
             {
                 csvRow.Add(cell.ToString());
                 TableData.Add(csvRow);
@@ -297,7 +297,7 @@ namespace RenleZa
                     {
                         stringBuilder.Append(this._Delimiter.ToString());
                     }
-                    if (current2.Contains(this._Delimiter.ToString()))
+                    if (current2.IndexOfAny(new[] { this._Delimiter, '\"', '\r', '\n' }) >= 0)
                     {
                         stringBuilder.Append("\"");
                         stringBuilder.Append(current2.Replace("\"", "\"\""));
@@ -491,8 +491,7 @@ namespace RenleZa
         public static UInt64 ToTime_t(DateTime time)
         {
             DateTime baseTime = new DateTime(1970, 1, 1);
-            baseTime = baseTime.ToLocalTime();
-            return Convert.ToUInt64((time - baseTime).TotalSeconds);
+            return Convert.ToUInt64((time.ToUniversalTime() - baseTime).TotalSeconds);
         }
 
         public static bool CheckSamplingInterval( int scaleSec, int intervalSec, int maxPointCount, out int maxIntervalSec )
@@ -529,7 +528,7 @@ namespace RenleZa
 
         public static double HardwareValueFromCurrentReading( string stringValue, out string unit )
         {
-            Regex regex = new Regex(@"[^0-9,.]*([0-9,.]+) *(.*)");
+            Regex regex = new Regex(@"[^0-9,.]*?(-?[0-9,.]+) *(.*)");
             Match match = regex.Match(stringValue);
             if (!match.Success)
             {

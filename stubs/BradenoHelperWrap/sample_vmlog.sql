@@ -97,7 +97,9 @@ INSERT INTO props VALUES
   ('vm-103', 'config.numCpu', '1'),
   ('vm-103', 'config.memorySizeMB', '2048'),
   ('vm-103', 'storage.committed', '10737418240');
+INSERT INTO props SELECT 'vm-102', 'runtime.bootTime', b - 20 * 86400 FROM period;
 INSERT INTO props SELECT 'vm-101', 'runtime.bootTime', b - 3 * 86400 FROM period;
+INSERT INTO props SELECT 'vm-101', 'runtime.suspendTime', b - 10 * 86400 FROM period;
 INSERT INTO props SELECT 'vm-102', 'runtime.suspendTime', b + 2 * 86400 + 9 * 3600 FROM period;
 INSERT INTO VmInventory SELECT p.Target, s.t, p.PropertyName, p.Value FROM snapshots s, props p;
 INSERT INTO VmInventory SELECT '', t, 'datastore.0.summary.freeSpace', 659706976665 - n * 1431655765 FROM snapshots;

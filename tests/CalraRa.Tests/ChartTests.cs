@@ -115,6 +115,15 @@ namespace CalraRa.Tests
             Assert.Equal(3600, data.SamplingInterval);
             Assert.Equal(hours, data.ChartSeries.Points.Count);
             Assert.Equal(HelperTests.ChartValue(10, 60, 11, 5), data.ChartSeries.Points[5].YValues[0], 6);
+
+            // A sampled timeline ends with the interval that holds its end, for one counter and for several.
+            DateTime tenDays = begin.AddDays(10);
+            foreach (var counters in new[] { new List<ulong> { 5 }, new List<ulong> { 5, 65611 } })
+            {
+                var timelines = creator.Archive.GetPerformanceTimelines(new List<string> { "vm-101" }, counters, new List<string> { "" }, begin, tenDays.AddMilliseconds(-1), 7200);
+                Assert.Equal(counters.Count, timelines.Count);
+                Assert.All(timelines.Values, values => Assert.Equal(tenDays, values.Last().Time));
+            }
         }
     }
 }

@@ -79,6 +79,50 @@ namespace CalraRa.Tests
             Assert.Equal(new[] { "a,b", "say \"hi\"", "" }, parser.TableData[0]);
             Assert.Equal(new[] { "x\ny", "z" }, parser.TableData[1]);
             Assert.Equal(1, parser.Parse("\"open"));
+
+            Assert.Equal(0, parser.Parse("a,b,"));
+            Assert.Equal(new[] { "a", "b", "" }, parser.TableData.Single());
+
+            parser.SetValue(0, 0, "say \"hi\"");
+            parser.SetValue(1, 1, "x\ny");
+            var again = new CsvParser(',');
+            Assert.Equal(0, again.Parse(parser.GetText()));
+            Assert.Equal(parser.TableData, again.TableData);
+        }
+
+        [Fact]
+        public void EmptyLog_HasNoInventoryUpdateTime()
+        {
+            string folder = SampleLog.Folder, script = Path.Combine(Runner.NewFolder(), "empty.sql");
+            File.WriteAllText(script, "CREATE TABLE VmInventory(Target TEXT, DateTime INTEGER, PropertyName TEXT, Value TEXT);");
+            Runner.CreateDatabase(script, Path.Combine(folder, "empty.sqlite"));
+
+            var db = new ArchiveDbHelper("empty");
+
+            Assert.Null(db.GetInventoryUpdatedDateTime());
+            Assert.Equal("", db.LastErrorMessage);
+        }
+
+        [Fact]
+        public void Utils_KeepTheSignOfAReadingAndTheSummerTimeOfATimeT()
+        {
+            Assert.Equal(-5.5, Utils.HardwareValueFromCurrentReading("-5.5 摂氏", out string unit));
+            Assert.Equal("摂氏", unit);
+
+            string saved = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var summer = new DateTime(2026, 7, 1, 12, 0, 0);
+                Assert.Equal(1782900000UL, Utils.ToTime_t(summer));
+                Assert.Equal(summer, Utils.ToDateTimeFromTime_t(Utils.ToTime_t(summer)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", saved);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

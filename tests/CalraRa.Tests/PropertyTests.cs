@@ -83,6 +83,24 @@ namespace CalraRa.Tests
             Assert.True(property.ParseArgument(new[] { "-c:Local", "-i:1", "-begin:-1y-2m01", "-end:2024+1m-3d" }));
             Assert.Equal(new DateTime(today.Year, today.Month, 1).AddYears(-1).AddMonths(-2), property.PeriodBegin);
             Assert.Equal(new DateTime(2024, today.Month, today.Day).AddMonths(1).AddDays(-3).AddDays(1).AddMilliseconds(-1), property.PeriodEnd);
+
+            // The end of the month the shift reaches, whatever the length of this one.
+            for (int shift = 1; shift <= 12; shift++)
+            {
+                Assert.True(property.ParseArgument(new[] { "-c:Local", "-i:1", "-end:-0y-" + shift + "mee" }));
+                Assert.Equal(new DateTime(today.Year, today.Month, 1).AddMonths(1 - shift).AddMilliseconds(-1), property.PeriodEnd);
+                Assert.True(property.ParseArgument(new[] { "-c:Local", "-i:1", "-end:-" + shift + "y02ee" }));
+                Assert.Equal(new DateTime(today.Year - shift, 3, 1).AddMilliseconds(-1), property.PeriodEnd);
+            }
+        }
+
+        [Fact]
+        public void CommandLine_APlainArgumentWithAHyphenContinuesTheValueBeforeIt()
+        {
+            var commandLine = new RenleZa.CommandLine(new[] { "-template:my", "report-2.xml", "-c:Local" });
+
+            Assert.Equal("my report-2.xml", commandLine.GetValue("template"));
+            Assert.False(commandLine.HasParam("2.xml"));
         }
     }
 }

@@ -90,7 +90,7 @@ namespace CalraRa
                             vmInformation.Status = inventory.Value;
                             break;
                         case "runtime.bootTime":
-                            vmInformation.SuspendedTime = Utils.ToDateTimeFromTime_t(UInt64.Parse(inventory.Value));
+                            vmInformation.PowerOnTime = Utils.ToDateTimeFromTime_t(UInt64.Parse(inventory.Value));
                             break;
                         case "runtime.suspendTime":
                             vmInformation.SuspendedTime = Utils.ToDateTimeFromTime_t(UInt64.Parse(inventory.Value));
@@ -161,7 +161,7 @@ namespace CalraRa
                 }
                 string status = "";
                 if (this._ObjectionMap.ContainsKey(statusObjection))
-                    status = String.Format(this._ObjectionMap[statusObjection], vmInformation.PowerOnTime != null ? vmInformation.PowerOnTime : vmInformation.SuspendedTime);
+                    status = String.Format(this._ObjectionMap[statusObjection], vmInformation.Status == "1" ? vmInformation.PowerOnTime : vmInformation.SuspendedTime);
                 
                 string row = rowTemplate
                     .Replace("<![CDATA[VMList.Table.Row.Name]]>", MhtmlFile.ToEscapeString(vmInformation.Name))

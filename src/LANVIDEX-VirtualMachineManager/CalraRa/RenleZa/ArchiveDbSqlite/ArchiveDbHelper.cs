@@ -111,6 +111,7 @@ namespace RenleZa
 
             foreach (var row in data)
             {
+                if (row[0] == "") return null;
                 return Utils.ToDateTimeFromTime_t(UInt64.Parse(row[0]));
             }
 
@@ -812,7 +813,7 @@ namespace RenleZa
                     }
                     else
                     {
-                        query.Append(endTime + endTime * 1.0 / (UInt64)samplingInterval - 0.5);
+                        query.Append((endTime / (UInt64)samplingInterval + 1) * (UInt64)samplingInterval - 0.5);
                     }
                     
                     query.Append(" ");
@@ -865,7 +866,7 @@ namespace RenleZa
                 }
                 else
                 {
-                    query.Append(endTime + endTime * 1.0 / (UInt64)samplingInterval - 0.5);
+                    query.Append((endTime / (UInt64)samplingInterval + 1) * (UInt64)samplingInterval - 0.5);
                 }
                 query.Append(" ");
                 if (targetNameList != null && targetNameList.Count > 0)
