@@ -171,7 +171,7 @@ namespace CalraRa
                         if (target.Name.Length == 0 || _Property.VmNameList == null || _Property.VmNameList.Contains(target.Name))
                         {
                             taskSheets.Add(
-                                new SheetPerformancce(_MhtmlFile, _ChartDataCreator, objectionMap, styleMap, target, _Property.CounterGroupList, sampling)
+                                new SheetPerformance(_MhtmlFile, _ChartDataCreator, objectionMap, styleMap, target, _Property.CounterGroupList, sampling)
                             );
                             isAddedSheetPerformance = true;
                         }
@@ -180,7 +180,7 @@ namespace CalraRa
                 if (isAddedSheetPerformance == false)
                 {
                     notTaskSheets.Add(
-                        new SheetPerformancce(_MhtmlFile, _ChartDataCreator, objectionMap, styleMap, new RenleZa.ArchiveDb.Target(), _Property.CounterGroupList, sampling)
+                        new SheetPerformance(_MhtmlFile, _ChartDataCreator, objectionMap, styleMap, new RenleZa.ArchiveDb.Target(), _Property.CounterGroupList, sampling)
                     );
                 }
 

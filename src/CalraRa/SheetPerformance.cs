@@ -13,7 +13,7 @@ namespace CalraRa
     /// <summary>
     /// パフォーマンス情報シートクラス
     /// </summary>
-    class SheetPerformancce : Sheet
+    class SheetPerformance : Sheet
     {
         //==========================================================================
         // 定数
@@ -75,7 +75,7 @@ namespace CalraRa
         /// <param name="target">対象</param>
         /// <param name="counterGroupList">カウンタグループ名一覧</param>
         /// <param name="interval">間引き間隔（秒）</param>
-        public SheetPerformancce(MhtmlFile mhtmlFile, ChartDataCreator chartDataCreator, Dictionary<string, string> objectionMap, Dictionary<string, string> styleMap, Target target, List<string> counterGroupList = null, int interval = -1)
+        public SheetPerformance(MhtmlFile mhtmlFile, ChartDataCreator chartDataCreator, Dictionary<string, string> objectionMap, Dictionary<string, string> styleMap, Target target, List<string> counterGroupList = null, int interval = -1)
         {
             // 引数を登録
             _MhtmlFile = mhtmlFile;
@@ -192,13 +192,13 @@ namespace CalraRa
                 {
                     // インスタンスが無いグラフは線グラフ
                     chartData.ChartSeries.Name = _Target.DisplayName;
-                    chartData.ChartSeries.ChartType = System.Windows.Forms.DataVisualization.Charting.SeriesChartType.Line;
+                    chartData.ChartSeries.ChartType = SeriesChartType.Line;
                 }
                 else
                 {
                     // インスタンスが有るグラフは積み上げグラフ
                     chartData.ChartSeries.Name = chartKey.Instance;
-                    chartData.ChartSeries.ChartType = System.Windows.Forms.DataVisualization.Charting.SeriesChartType.StackedArea;
+                    chartData.ChartSeries.ChartType = SeriesChartType.StackedArea;
                 }
                 chart.Series.Add(chartData.ChartSeries);
             }
@@ -268,25 +268,25 @@ namespace CalraRa
             }
 
             // グラフ表示領域置換
-            var perfomanceChartFormatMatch = Regex.Match(html, @"<!-- PERFORMANCECHART_BEGIN -->(.*)<!-- PERFORMANCECHART_END -->", RegexOptions.Singleline);
-            if (!perfomanceChartFormatMatch.Success)
+            var performanceChartFormatMatch = Regex.Match(html, @"<!-- PERFORMANCECHART_BEGIN -->(.*)<!-- PERFORMANCECHART_END -->", RegexOptions.Singleline);
+            if (!performanceChartFormatMatch.Success)
             {
                 return;
             }
-            string perfomanceChartFormat = perfomanceChartFormatMatch.Groups[1].Value;
+            string performanceChartFormat = performanceChartFormatMatch.Groups[1].Value;
 
             // 対象の名前を埋め込む
-            perfomanceChartFormat = perfomanceChartFormat.Replace("<![CDATA[Performancce.Target]]>", MhtmlFile.ToEscapeString(_Target.DisplayName));
+            performanceChartFormat = performanceChartFormat.Replace("<![CDATA[Performancce.Target]]>", MhtmlFile.ToEscapeString(_Target.DisplayName));
 
             // HTML装飾ブロック取得
-            var perfomanceChartStyleBegin = @"<!-- Performancce.Chart.Format.Begin";
-            var perfomanceChartStyleEnd = @"Performancce.ChartFormat.End -->";
-            var perfomanceChartStyleMatch = Regex.Match(perfomanceChartFormat, perfomanceChartStyleBegin + @"(.*)" + perfomanceChartStyleEnd, RegexOptions.Singleline);
-            if (!perfomanceChartStyleMatch.Success)
+            var performanceChartStyleBegin = @"<!-- Performancce.Chart.Format.Begin";
+            var performanceChartStyleEnd = @"Performancce.ChartFormat.End -->";
+            var performanceChartStyleMatch = Regex.Match(performanceChartFormat, performanceChartStyleBegin + @"(.*)" + performanceChartStyleEnd, RegexOptions.Singleline);
+            if (!performanceChartStyleMatch.Success)
             {
                 return;
             }
-            string perfomanceChartStyle = perfomanceChartStyleMatch.Groups[1].Value;
+            string performanceChartStyle = performanceChartStyleMatch.Groups[1].Value;
 
             // HTML装飾ブロックを置換して作成した文字列を作成
             var sb = new StringBuilder();
@@ -296,16 +296,16 @@ namespace CalraRa
                 _MhtmlFile.Add(chartData.ChartFilePath, "image/png");
 
                 // 画像ファイルのHTMLを作成
-                string perfomanceChart = perfomanceChartStyle
+                string performanceChart = performanceChartStyle
                     .Replace("<![CDATA[Performancce.Chart.Name]]>", MhtmlFile.ToEscapeString(chartData.ChartName))
                     .Replace("<![CDATA[Performancce.Chart.Image.Label]]>", MhtmlFile.ToEscapeString(chartData.ChartName))
                     .Replace("<![CDATA[Performancce.Chart.Image]]>", Path.GetFileName(chartData.ChartFilePath));
 
                 // 置換後の文字列を連結
-                sb.Append(perfomanceChart);
+                sb.Append(performanceChart);
             }
-            perfomanceChartFormat = perfomanceChartFormat.Insert(perfomanceChartStyleMatch.Index, sb.ToString());
-            html = html.Insert(perfomanceChartFormatMatch.Index, perfomanceChartFormat);
+            performanceChartFormat = performanceChartFormat.Insert(performanceChartStyleMatch.Index, sb.ToString());
+            html = html.Insert(performanceChartFormatMatch.Index, performanceChartFormat);
             // 左側メニュー表示領域置換
             var menuItemBegin = @"<!-- Menu.Item.Begin";
             var menuItemEnd = @"Menu.Item.End -->";
@@ -324,12 +324,12 @@ namespace CalraRa
         public override void Postprocessing(ref string html)
         {
             // 置換前テキストブロック削除
-            var menuItemFormatMatch = Regex.Match(html, @"<!-- PERFORMANCECHART_BEGIN -->(.*)<!-- PERFORMANCECHART_END -->", RegexOptions.Singleline);
-            if (!menuItemFormatMatch.Success)
+            var performanceChartFormatMatch = Regex.Match(html, @"<!-- PERFORMANCECHART_BEGIN -->(.*)<!-- PERFORMANCECHART_END -->", RegexOptions.Singleline);
+            if (!performanceChartFormatMatch.Success)
             {
                 return;
             }
-            html = html.Remove(menuItemFormatMatch.Index, menuItemFormatMatch.Length);
+            html = html.Remove(performanceChartFormatMatch.Index, performanceChartFormatMatch.Length);
 
             // 画像ファイルを削除
             foreach (var chartData in _ChartDataList)
@@ -343,12 +343,12 @@ namespace CalraRa
         public override void Remove(ref string html)
         {
             // グラフエリアを削除
-            var perfomanceChartFormatMatch = Regex.Match(html, @"<!-- PERFORMANCECHART_BEGIN -->(.*)<!-- PERFORMANCECHART_END -->", RegexOptions.Singleline);
-            if (!perfomanceChartFormatMatch.Success)
+            var performanceChartFormatMatch = Regex.Match(html, @"<!-- PERFORMANCECHART_BEGIN -->(.*)<!-- PERFORMANCECHART_END -->", RegexOptions.Singleline);
+            if (!performanceChartFormatMatch.Success)
             {
                 return;
             }
-            html = html.Remove(perfomanceChartFormatMatch.Index, perfomanceChartFormatMatch.Length);
+            html = html.Remove(performanceChartFormatMatch.Index, performanceChartFormatMatch.Length);
         }
     }
 }
