@@ -20,12 +20,12 @@ namespace CalraRa
 
       foreach (XmlNode rootNode in document)
       {
-        XmlElement rootELement = rootNode as XmlElement;
-        if (rootELement == null ||
-            rootELement.Name != "VMwareReportSetting")
+        XmlElement rootElement = rootNode as XmlElement;
+        if (rootElement == null ||
+            rootElement.Name != "VMwareReportSetting")
           continue;
 
-        foreach (XmlElement templateElement in rootELement)
+        foreach (XmlElement templateElement in rootElement)
         {
           Dictionary<string, string> map = null;
           string element = null;

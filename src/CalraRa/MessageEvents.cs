@@ -41,16 +41,16 @@ namespace CalraRa
             _context = AsyncOperationManager.SynchronizationContext;
             using (ManualResetEvent mre = new ManualResetEvent(false))
             {
-              Thread thready = new Thread(delegate ()
+              Thread thread = new Thread(delegate ()
                   {
                   _window = new MessageWindow();
                   _windowHandle = _window.Handle;
                   mre.Set();
                   Application.Run();
                   });
-              thready.Name = "MessageEvents message loop";
-              thready.IsBackground = true;
-              thready.Start();
+              thread.Name = "MessageEvents message loop";
+              thread.IsBackground = true;
+              thread.Start();
               mre.WaitOne();
             }
           }

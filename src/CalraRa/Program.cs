@@ -20,12 +20,12 @@ namespace CalraRa
 
       ReportCreater creater = new ReportCreater(property);
       MessageEvents.WatchMessage(WM_CLOSE);
-      MessageEvents.MessageReceived += delegate(object sendor, MessageReceivedEventArgs eventargs) 
+      MessageEvents.MessageReceived += delegate(object sender, MessageReceivedEventArgs eventargs) 
       {
         Console.WriteLine(Properties.Resources.MSG_BEGIN_ABORT);
         creater.Abort = true;
       };
-      Console.CancelKeyPress += delegate(object sendor, ConsoleCancelEventArgs eventargs)
+      Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs eventargs)
       {
         Console.WriteLine(Properties.Resources.MSG_BEGIN_ABORT);
         creater.Abort = true;
@@ -35,7 +35,7 @@ namespace CalraRa
 
       try
       {
-        if (!creater.Creater() && creater.Abort)
+        if (!creater.Create() && creater.Abort)
         {
           Console.WriteLine(Properties.Resources.MSG_END_ABORT);
           return 1;

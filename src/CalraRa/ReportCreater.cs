@@ -47,7 +47,7 @@ namespace CalraRa
 
         // 作成を開始する
         // RETURN: 処理を完了したらtrue, 中断したらfalse
-        public bool Creater()
+        public bool Create()
         {
             // 二重呼び出し防止(確認せずにロックしてしまう)
             lock (_lock)

@@ -134,36 +134,36 @@ namespace CalraRa
                 }
                 sortedList.Sort((obj1, obj2) => obj2.Value.CompareTo(obj1.Value));
                 // グラフに入れこむ、格納上限を超えた Series は捨てる
-                foreach (var srotedChart in sortedList)
+                foreach (var sortedChart in sortedList)
                 {
-                    var chartData = performaceCharts[srotedChart.Key];
+                    var chartData = performaceCharts[sortedChart.Key];
                     Chart targetChart = null;
-                    if (_Property.SummaryCpuID == srotedChart.Key.CounterId)
+                    if (_Property.SummaryCpuID == sortedChart.Key.CounterId)
                     {
                         targetChart = chartCpu;
                     }
-                    else if (_Property.SummaryMemoryID == srotedChart.Key.CounterId)
+                    else if (_Property.SummaryMemoryID == sortedChart.Key.CounterId)
                     {
                         targetChart = chartMemory;
                     }
-                    else if (_Property.SummaryDiskID == srotedChart.Key.CounterId)
+                    else if (_Property.SummaryDiskID == sortedChart.Key.CounterId)
                     {
                         targetChart = chartDisk;
                     }
-                    else if (_Property.SummaryNetworkID == srotedChart.Key.CounterId)
+                    else if (_Property.SummaryNetworkID == sortedChart.Key.CounterId)
                     {
                         targetChart = chartNetwork;
                     }
-                    if (srotedChart.Key.Target.Length == 0)         // host の場合は streched にして凡例だけモディファイ
+                    if (sortedChart.Key.Target.Length == 0)         // host の場合は streched にして凡例だけモディファイ
                     {
-                        chartData.ChartSeries.Name = srotedChart.Key.Target;
+                        chartData.ChartSeries.Name = sortedChart.Key.Target;
                         chartData.ChartSeries.LegendText = this._HostName;
                         chartData.ChartSeries.ChartType = SeriesChartType.Line;
                     }
                     else                                            // host 以外の場合は stacked のままで Target を凡例にする
                     {
-                        chartData.ChartSeries.Name = srotedChart.Key.Target;
-                        chartData.ChartSeries.LegendText = this.ToDisplayName(this._TargetList, srotedChart.Key.Target);
+                        chartData.ChartSeries.Name = sortedChart.Key.Target;
+                        chartData.ChartSeries.LegendText = this.ToDisplayName(this._TargetList, sortedChart.Key.Target);
                         chartData.ChartSeries.ChartType = SeriesChartType.StackedArea;
                     }
                     if (targetChart.Series.Count < MAX_NUMBER_OF_CHART_ITEM)

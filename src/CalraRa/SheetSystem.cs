@@ -404,7 +404,7 @@ namespace CalraRa
             {
                 _NameKey = nameKey;
                 _ValueKeys = (valueKey != null) ? new List<string>() { valueKey } : null;
-                _ValueConverter = (values, objectionMap, index) =>
+                _ValueConverter = (values, inventoryMap, index) =>
                 {
                     return String.Format("{0}", values.ToArray());
                 };
@@ -418,7 +418,7 @@ namespace CalraRa
             {
                 _NameKey = nameKey;
                 _ValueKeys = valueKeys;
-                _ValueConverter = (values, objecteionMap, index) =>
+                _ValueConverter = (values, inventoryMap, index) =>
                 {
                     return String.Format(valueFormat, values.ToArray());
                 };

@@ -904,17 +904,17 @@ namespace RenleZa
             {
                 try
                 {
-                    var counterData = new CounterKey(row[0], row[1], row[2]);
+                    var counterKey = new CounterKey(row[0], row[1], row[2]);
                     var counterValue = new CounterValue(row[3], row[4]);
 
                     lock (retVal)
                     {
-                        if (!retVal.ContainsKey(counterData))
+                        if (!retVal.ContainsKey(counterKey))
                         {
-                            retVal.Add(counterData, new List<CounterValue>());
+                            retVal.Add(counterKey, new List<CounterValue>());
                         }
 
-                        retVal[counterData].Add(counterValue);
+                        retVal[counterKey].Add(counterValue);
                     }
                 }
                 catch

@@ -38,7 +38,7 @@ namespace RenleZa
         /// パフォーマンスデータのグラフ表示データを生成します。
         /// </summary>
         /// <param name="targetList">対象を示す文字列の一覧。null値を指定すると、全ての対象を指定したとみなす。</param>
-        /// <param name="coutnerIdList">カウンターIDの一覧。null値を指定すると、カウンターを指定しないことを意味する。</param>
+        /// <param name="counterIdList">カウンターIDの一覧。null値を指定すると、カウンターを指定しないことを意味する。</param>
         /// <param name="instanceList">インスタンスを示す文字列の一覧。null値を指定すると、全てのインスタンスを指定したとみなす。</param>
         /// <param name="beginDateTime">取得開始日時。null値を指定すると、最も古い時刻から開始する。</param>
         /// <param name="endDateTime">取得終了日時。null値を指定すると、最も新しい時刻で終了する。</param>
@@ -51,7 +51,7 @@ namespace RenleZa
         /// サンプリング間隔を予測していして、落ち着いた値を指定する等の対応が必要。
         /// </remarks>
         public Dictionary<PerformaceChartKey, ChartData> CreatePerformaceSeries(
-            List<string> targetList = null, List<ulong> coutnerIdList = null, List<string> instanceList = null,
+            List<string> targetList = null, List<ulong> counterIdList = null, List<string> instanceList = null,
             DateTime? beginDateTime = null, DateTime? endDateTime = null, int samplingInterval = -1)
         {
             var retVal = new Dictionary<PerformaceChartKey, ChartData>();
@@ -67,7 +67,7 @@ namespace RenleZa
                     }
                 }
             }
-            var counterItems = this.Archive.GetPerformanceTimelines(targetList, coutnerIdList, instanceList, tempBegin, endDateTime, samplingInterval);
+            var counterItems = this.Archive.GetPerformanceTimelines(targetList, counterIdList, instanceList, tempBegin, endDateTime, samplingInterval);
 
             if (counterItems == null)
             {
@@ -85,14 +85,14 @@ namespace RenleZa
                 }
             }
 
-            if (coutnerIdList == null)
+            if (counterIdList == null)
             {
-                coutnerIdList = new List<ulong>();
+                counterIdList = new List<ulong>();
                 foreach (var counterItem in counterItems)
                 {
-                    if (!coutnerIdList.Contains(counterItem.Key.CounterId))
+                    if (!counterIdList.Contains(counterItem.Key.CounterId))
                     {
-                        coutnerIdList.Add(counterItem.Key.CounterId);
+                        counterIdList.Add(counterItem.Key.CounterId);
                     }
                 }
             }
@@ -114,7 +114,7 @@ namespace RenleZa
             }
             else
             {
-                foreach (var counterId in coutnerIdList)
+                foreach (var counterId in counterIdList)
                 {
                     foreach (var instance in instanceList)
                     {
@@ -152,7 +152,7 @@ namespace RenleZa
                 }
             }
 
-            var addrThread = new CreateChartData((PerformaceChartKey performaceChartKey) =>
+            var createChartData = new CreateChartData((PerformaceChartKey performaceChartKey) =>
             {
                 var retVal1 = new ChartData();
                 //  初期化(XValueType なしで、最後まで実データが無いときは折線グラフが表示されないといった障害を解消する。
@@ -246,7 +246,7 @@ namespace RenleZa
             int runningCount = 0;
             foreach (var targetItem in targetList)
             {
-                foreach (var counterIdItem in coutnerIdList)
+                foreach (var counterIdItem in counterIdList)
                 {
                     if (!instanceTable.ContainsKey(counterIdItem))
                     {
@@ -255,9 +255,9 @@ namespace RenleZa
                     foreach (var instanceItem in instanceTable[counterIdItem])
                     {
                         var chartKey = new PerformaceChartKey(targetItem, counterIdItem, instanceItem);
-                        addrThread.BeginInvoke(chartKey, ar =>
+                        createChartData.BeginInvoke(chartKey, ar =>
                         {
-                            var chartData = addrThread.EndInvoke(ar);
+                            var chartData = createChartData.EndInvoke(ar);
                             lock (retVal)
                             {
                                 retVal.Add(chartKey, chartData);

@@ -56,9 +56,9 @@ namespace RenleZa
             {
                 return stringBuilder.ToString();
             }
-            foreach (string current in valueList)
+            foreach (string value in valueList)
             {
-                stringBuilder.Append(current);
+                stringBuilder.Append(value);
                 stringBuilder.Append(" ");
             }
             if (valueList.Count > 0)
@@ -71,23 +71,23 @@ namespace RenleZa
         public string CreateCommandLine()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (KeyValuePair<string, List<string>> current in this._ParamMap)
+            foreach (KeyValuePair<string, List<string>> param in this._ParamMap)
             {
-                string key = current.Key;
-                foreach (string current2 in current.Value)
+                string key = param.Key;
+                foreach (string value in param.Value)
                 {
                     if (stringBuilder.Length > 0)
                     {
                         stringBuilder.Append(" ");
                     }
-                    if (current2 != null)
+                    if (value != null)
                     {
-                        if (current2.Contains(" ") || current2.Contains("\""))
+                        if (value.Contains(" ") || value.Contains("\""))
                         {
                             stringBuilder.Append("\"-");
                             stringBuilder.Append(key);
                             stringBuilder.Append(":");
-                            stringBuilder.Append(current2.Replace("\"", "\\\""));
+                            stringBuilder.Append(value.Replace("\"", "\\\""));
                             stringBuilder.Append("\"");
                         }
                         else
@@ -95,7 +95,7 @@ namespace RenleZa
                             stringBuilder.Append("-");
                             stringBuilder.Append(key);
                             stringBuilder.Append(":");
-                            stringBuilder.Append(current2);
+                            stringBuilder.Append(value);
                         }
                     }
                     else
@@ -111,27 +111,26 @@ namespace RenleZa
         private void ParseCommandLine(string[] args)
         {
             Regex regex = new Regex("^-([^ :]+)(?::)?(.*)");
-            string text = "";
-            string[] array = args;
-            for (int i = 0; i < array.Length; i++)
+            string paramName = "";
+            for (int i = 0; i < args.Length; i++)
             {
-                string text2 = array[i];
+                string arg = args[i];
                 string value = "";
-                Match match = regex.Match(text2);
+                Match match = regex.Match(arg);
                 if (match.Success)
                 {
-                    text = match.Groups[1].Value;
+                    paramName = match.Groups[1].Value;
                     value = match.Groups[2].Value;
                 }
                 else
                 {
-                    value = text2;
+                    value = arg;
                 }
-                if (!this._ParamMap.ContainsKey(text))
+                if (!this._ParamMap.ContainsKey(paramName))
                 {
-                    this._ParamMap.Add(text, new List<string>());
+                    this._ParamMap.Add(paramName, new List<string>());
                 }
-                this._ParamMap[text].Add(value);
+                this._ParamMap[paramName].Add(value);
             }
         }
     }
@@ -149,10 +148,10 @@ namespace RenleZa
         /// <summary>
         /// コンストラクタ。区切り文字を指定することも可能。
         /// </summary>
-        public CsvParser( char character = ',')
+        public CsvParser( char delimiter = ',')
         {
             TableData = new List<List<string>>();
-            this._Delimiter = character;
+            this._Delimiter = delimiter;
         }
 
         /// <summary>
@@ -284,28 +283,28 @@ namespace RenleZa
         public string GetText()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (List<string> current in this.TableData)
+            foreach (List<string> row in this.TableData)
             {
-                bool flag = true;
-                foreach (string current2 in current)
+                bool isFirst = true;
+                foreach (string cell in row)
                 {
-                    if (flag)
+                    if (isFirst)
                     {
-                        flag = false;
+                        isFirst = false;
                     }
                     else
                     {
                         stringBuilder.Append(this._Delimiter.ToString());
                     }
-                    if (current2.IndexOfAny(new[] { this._Delimiter, '\"', '\r', '\n' }) >= 0)
+                    if (cell.IndexOfAny(new[] { this._Delimiter, '\"', '\r', '\n' }) >= 0)
                     {
                         stringBuilder.Append("\"");
-                        stringBuilder.Append(current2.Replace("\"", "\"\""));
+                        stringBuilder.Append(cell.Replace("\"", "\"\""));
                         stringBuilder.Append("\"");
                     }
                     else
                     {
-                        stringBuilder.Append(current2);
+                        stringBuilder.Append(cell);
                     }
                 }
                 stringBuilder.Append("\r\n");

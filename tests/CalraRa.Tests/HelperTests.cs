@@ -66,7 +66,7 @@ namespace CalraRa.Tests
 
             var creater = new ReportCreater(property) { Abort = true };
 
-            Assert.False(creater.Creater());
+            Assert.False(creater.Create());
             Assert.Empty(Directory.GetFiles(outdir));
         }
 
