@@ -64,7 +64,7 @@ namespace CalraRa
 
         public void RegisterEventForMessage(int messageID)
         {
-          this._lock.AcquireWriterLock(-1);
+          this._lock.AcquireWriterLock(Timeout.Infinite);
           this._messageSet[messageID] = true;
           this._lock.ReleaseWriterLock();
         }
@@ -72,7 +72,7 @@ namespace CalraRa
         protected override void WndProc(ref Message m)
         {
           bool invokeEvent;
-          this._lock.AcquireReaderLock(-1);
+          this._lock.AcquireReaderLock(Timeout.Infinite);
           invokeEvent = this._messageSet.ContainsKey(m.Msg);
           this._lock.ReleaseReaderLock();
 

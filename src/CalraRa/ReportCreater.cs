@@ -55,8 +55,7 @@ namespace CalraRa
                 // アーカイブDBへの接続情報生成
                 Console.WriteLine(Properties.Resources.MSG_TASK_CONNECT_DB);
 
-                Property.ConnectionType connType = _Property.ConnectionMode;
-                switch (connType)
+                switch (_Property.ConnectionMode)
                 {
                     case Property.ConnectionType.CM_LOCAL_HELPER:
                         _ArchiveDb = new RenleZa.ArchiveDbHelper(_Property.BradenoInstanceId);
@@ -93,8 +92,8 @@ namespace CalraRa
                 _CommentTemplate.Load(_Property.CommentTemplateFile);
 
                 // プロパティ、スタイルとフォントの取得
-                System.Collections.Generic.Dictionary<string, string> objectionMap = _CommentTemplate.ObjectionMap;
-                System.Collections.Generic.Dictionary<string, string> styleMap = _CommentTemplate.StyleMap;
+                Dictionary<string, string> objectionMap = _CommentTemplate.ObjectionMap;
+                Dictionary<string, string> styleMap = _CommentTemplate.StyleMap;
                 System.Drawing.Font baseFont = null;
                 if (styleMap.ContainsKey("Font.Generic"))
                 {
@@ -197,8 +196,6 @@ namespace CalraRa
                     Console.Write("({0}/{1})\r", ++taskCount, totalTaskCount);
                     Console.WriteLine(Properties.Resources.MSG_TASK_SHEET_PREPROCESSING, sheet.Name);
 
-                    DateTime start = DateTime.Now;
-
                     sheet.Preprocessing(_Property.PeriodBegin, _Property.PeriodEnd);
 
                     // ジョブ取り消し
@@ -210,8 +207,6 @@ namespace CalraRa
                 {
                     Console.Write("({0}/{1})\r", ++taskCount, totalTaskCount);
                     Console.WriteLine(Properties.Resources.MSG_TASK_SHEET_MAINPROCESSING, sheet.Name);
-
-                    DateTime start = DateTime.Now;
 
                     sheet.Mainprocessing(ref html);
 
@@ -225,8 +220,6 @@ namespace CalraRa
                     Console.Write("({0}/{1})\r", ++taskCount, totalTaskCount);
                     Console.WriteLine(Properties.Resources.MSG_TASK_SHEET_POSTPROCESSING, sheet.Name);
 
-                    DateTime start = DateTime.Now;
-
                     sheet.Postprocessing(ref html);
 
                     // ジョブ取り消し
@@ -234,8 +227,6 @@ namespace CalraRa
                 }
                 foreach (Sheet sheet in notTaskSheets)
                 {
-                    DateTime start = DateTime.Now;
-
                     sheet.Remove(ref html);
 
                     // ジョブ取り消し

@@ -102,7 +102,6 @@ namespace RenleZa
                 sqlCommand.Parameters[0].Value = GetInstanceSetupId() ?? -1;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -166,7 +165,6 @@ namespace RenleZa
                 sqlCommand.Parameters[0].Value = GetInstanceSetupId() ?? -1;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -250,7 +248,6 @@ namespace RenleZa
                 sqlCommand.Parameters[1].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -356,7 +353,6 @@ namespace RenleZa
                 sqlCommand.Parameters[2].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -466,7 +462,6 @@ namespace RenleZa
                 sqlCommand.Parameters[2].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -642,7 +637,6 @@ namespace RenleZa
                 sqlCommand.Parameters[1].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -744,7 +738,6 @@ namespace RenleZa
                 sqlCommand.Parameters[2].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -861,7 +854,6 @@ namespace RenleZa
                 sqlCommand.Parameters[1].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -972,7 +964,6 @@ namespace RenleZa
                 sqlCommand.Parameters[2].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -1068,7 +1059,6 @@ namespace RenleZa
                 sqlCommand.Parameters[0].Value = GetInstanceSetupId() ?? -1;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -1190,7 +1180,6 @@ namespace RenleZa
                 sqlCommand.Parameters[1].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -1328,7 +1317,6 @@ namespace RenleZa
                 sqlCommand.Parameters[1].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -1456,7 +1444,6 @@ namespace RenleZa
                 sqlCommand.Parameters[2].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -1653,7 +1640,6 @@ namespace RenleZa
                 sqlCommand.Parameters[2].Value = endDateTime ?? DateTime.MaxValue;
 
                 //SQLのログ
-                DateTime dtStart = DateTime.Now;
                 Debug.WriteLine("-----------------------------------------------------------------");
                 Debug.WriteLine(sqlCommand.CommandText);
                 foreach (SqlParameter parameter in sqlCommand.Parameters)
@@ -1797,7 +1783,6 @@ namespace RenleZa
             command.Parameters[1].Value = _InstanceId;
 
             //SQLのログ
-            DateTime dtStart = DateTime.Now;
             Debug.WriteLine("-----------------------------------------------------------------");
             Debug.WriteLine(command.CommandText);
             foreach (SqlParameter parameter in command.Parameters)

@@ -899,7 +899,6 @@ namespace RenleZa
             var data = ExecuteSql(query.ToString());
             if (data == null) return null;
 
-            DateTime beginTime2 = DateTime.Now;
             Action<List<string>> createAction = delegate (List<string> row)
             {
                 try
@@ -938,10 +937,9 @@ namespace RenleZa
             lock (_lock)
             {
                 var bufferSize = _BufferSize;
-                var beginTime = DateTime.Now;
                 int result;
 
-                while ((result = (int)EnumVmLogRecord(_ComputerName, _HelperPort, _LoginUserMode, _CryptedPassword, _InstanceId, sql, ref bufferSize, _Buffer, _ErrorBuffer, _ErrorBufferSize)) == 8/*IDS_OUTPUT_BUFFER_OVERFLOW*/)
+                while ((result = EnumVmLogRecord(_ComputerName, _HelperPort, _LoginUserMode, _CryptedPassword, _InstanceId, sql, ref bufferSize, _Buffer, _ErrorBuffer, _ErrorBufferSize)) == ERROR_NOT_ENOUGH_MEMORY)
                 {
                     // 出力バッファを再確保する。
                     Marshal.FreeHGlobal(_Buffer);
@@ -950,7 +948,7 @@ namespace RenleZa
                 }
 
                 // 失敗
-                if (result != 0)
+                if (result != ERROR_SUCCESS)
                 {
                     LastErrorMessage = Marshal.PtrToStringUni(_ErrorBuffer);
                     return null;
