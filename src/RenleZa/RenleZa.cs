@@ -352,7 +352,7 @@ namespace RenleZa
                 return SiPrefix.SP_NONE;
             }
 
-            SiPrefix systemUnits = SiPrefix.SP_AUTO;
+            SiPrefix systemUnits = SiPrefix.SP_NONE;
             switch (match.Groups[3].Value)
             {
                 case "K":
@@ -497,7 +497,7 @@ namespace RenleZa
         {
             if (maxPointCount < (scaleSec / intervalSec))
             {
-                maxIntervalSec = scaleSec / maxPointCount;
+                maxIntervalSec = (scaleSec + maxPointCount - 1) / maxPointCount;
                 return false;
             }
             maxIntervalSec = intervalSec;
