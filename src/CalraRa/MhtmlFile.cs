@@ -26,6 +26,7 @@ namespace CalraRa
     {
       try
       {
+        this.MhtmlMessage.Dispose();
         Directory.Delete(this.WorkingDirectory, true);
       }
       catch

@@ -308,6 +308,7 @@ namespace CalraRa
             foreach (Chart chart in new Chart[] { chartCpu, chartMemory, chartNetwork, chartDisk, chartDataStore })
             {
                 chartAction(chart);
+                chart.Dispose();
             }
         }
         /// <summary>
