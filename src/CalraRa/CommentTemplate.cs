@@ -25,7 +25,7 @@ namespace CalraRa
             rootElement.Name != "VMwareReportSetting")
           continue;
 
-        foreach (XmlElement templateElement in rootElement)
+        foreach (XmlElement templateElement in rootElement.SelectNodes("*"))
         {
           Dictionary<string, string> map = null;
           string element = null;

@@ -325,11 +325,10 @@ namespace CalraRa
         {
             // 置換前テキストブロック削除
             var performanceChartFormatMatch = Regex.Match(html, @"<!-- PERFORMANCECHART_BEGIN -->(.*)<!-- PERFORMANCECHART_END -->", RegexOptions.Singleline);
-            if (!performanceChartFormatMatch.Success)
+            if (performanceChartFormatMatch.Success)
             {
-                return;
+                html = html.Remove(performanceChartFormatMatch.Index, performanceChartFormatMatch.Length);
             }
-            html = html.Remove(performanceChartFormatMatch.Index, performanceChartFormatMatch.Length);
 
             // 画像ファイルを削除
             foreach (var chartData in _ChartDataList)

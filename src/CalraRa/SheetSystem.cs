@@ -91,6 +91,10 @@ namespace CalraRa
                         },
                         (values, inventoryMap, index) =>
                         {
+                            if (values[0].Length == 0)
+                            {
+                                return "";
+                            }
                             return String.Format("{0} MB {1} duplex", values[0], (values[1] == "0") ? "half" : "full");
                         }),
                     new Item("System.Table.Row.Network.MAC.Label",
@@ -149,7 +153,7 @@ namespace CalraRa
                             {
                                 break;
                             }
-                            values.Add(MhtmlFile.ToEscapeString(String.Format(inventoryMap[key].Value, index)));
+                            values.Add(MhtmlFile.ToEscapeString(inventoryMap[key].Value));
                         }
                         return String.Join(", ", values.Where(x => !String.IsNullOrEmpty(x)).Select(i => i.ToString()).ToArray());
                         }
@@ -164,7 +168,7 @@ namespace CalraRa
                                 {
                                     break;
                                 }
-                                values.Add(MhtmlFile.ToEscapeString(String.Format(inventoryMap[key].Value, index)));
+                                values.Add(MhtmlFile.ToEscapeString(inventoryMap[key].Value));
                             }
                             return String.Join(", ", values.Where(x => !String.IsNullOrEmpty(x)).Select(i => i.ToString()).ToArray());
                         }
@@ -468,7 +472,7 @@ namespace CalraRa
                     var key = String.Format(valueKey, index);
                     if (inventoryMap.ContainsKey(key))
                     {
-                        values.Add(MhtmlFile.ToEscapeString(String.Format(inventoryMap[key].Value, index)));
+                        values.Add(MhtmlFile.ToEscapeString(inventoryMap[key].Value));
                     }
                     else
                     {
