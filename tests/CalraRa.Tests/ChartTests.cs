@@ -68,10 +68,12 @@ namespace CalraRa.Tests
         }
 
         [Fact]
-        public void SelectionOptions_KeepOnlyTheChosenSheetsTargetsAndGroups()
+        public void SelectionOptions_KeepOnlyTheChosenSheetsTargetsAndGroups_AndNoChartFileStays()
         {
+            var tempFiles = new HashSet<string>(Directory.GetFiles(Path.GetTempPath()));
             Report report = LocalReport("-sheet:Performance", "-vm:vm-101", "-group:CPU", "-group:システム");
             string html = report.Visible;
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath()), f => !tempFiles.Contains(f));
 
             Assert.Equal(new[] { "esx01.example.local", "web01" }, Regex.Matches(html, "<li><a href=\"#([^\"]+)\">").Cast<Match>().Select(m => m.Groups[1].Value));
             Assert.DoesNotContain("name=\"Summary\"", html);

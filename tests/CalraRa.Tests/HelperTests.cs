@@ -58,6 +58,26 @@ namespace CalraRa.Tests
         }
 
         [Fact]
+        public void SystemSheet_ShowsBracesAsTheyAreAndNoSpeedForANicWithoutLink_WithACommentedTemplate()
+        {
+            string folder = SampleLog.Folder, work = Runner.NewFolder(), outdir = Runner.NewFolder();
+            File.WriteAllText(Path.Combine(work, "log.sql"), File.ReadAllText("sample_vmlog.sql") +
+                "UPDATE VmInventory SET Value = 'nfs-{backup}' WHERE PropertyName = 'datastore.1.summary.name';\n" +
+                "DELETE FROM VmInventory WHERE PropertyName LIKE 'network.pnic.1.linkSpeed.%';\n");
+            Runner.CreateDatabase(Path.Combine(work, "log.sql"), Path.Combine(folder, "edited.sqlite"));
+            string template = Path.Combine(work, "template.xml");
+            File.WriteAllText(template, File.ReadAllText("template_comment.xml").Replace("<VMwareReportSetting>", "<VMwareReportSetting>\n  <!-- labels -->"));
+
+            int code = Runner.Run(out string output, "-c:Local", "-i:edited", "-sheet:System", "-template:" + template, "-outdir:" + outdir);
+
+            Assert.True(code == 0, output);
+            string html = Report.Load(outdir).Visible;
+            Assert.Contains("<td>nfs-{backup}</td>", html);
+            Assert.Contains("物理 NIC 2</th><th style=\"display:\">速度</th><td></td>", html);
+            Assert.Contains("<td>1000 MB full duplex</td>", html);
+        }
+
+        [Fact]
         public void AbortSetBeforeCreater_ReturnsFalseAndWritesNoFile()
         {
             string folder = SampleLog.Folder, outdir = Runner.NewFolder();
@@ -104,10 +124,14 @@ namespace CalraRa.Tests
         }
 
         [Fact]
-        public void Utils_KeepTheSignOfAReadingAndTheSummerTimeOfATimeT()
+        public void Utils_KeepTheSignOfAReadingThePrefixOfAValueAndTheSummerTimeOfATimeT_AndLimitThePoints()
         {
             Assert.Equal(-5.5, Utils.HardwareValueFromCurrentReading("-5.5 摂氏", out string unit));
             Assert.Equal("摂氏", unit);
+            Assert.Equal(Utils.SiPrefix.SP_M, Utils.GetSiPrefix("5 MB"));
+            Assert.Equal(Utils.SiPrefix.SP_NONE, Utils.GetSiPrefix("512 B"));
+            Assert.False(Utils.CheckSamplingInterval(1000, 1, 300, out int interval));
+            Assert.True(1000 / interval <= 300, interval.ToString());
 
             string saved = Environment.GetEnvironmentVariable("TZ");
             Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
